@@ -13,4 +13,5 @@ public sealed class VpnLocation {
   }
 }
 
-public enum RoutingMode { All, Selected, Exclude }
+// The second set of names is the one the Windows app uses; both stand for the same three values.
+public enum RoutingMode { All, Selected, Exclude, AllTraffic = All, SelectedSites = Selected, AllExceptSelected = Exclude }
