@@ -18,7 +18,7 @@ public sealed class DesktopApi : IDisposable
     {
         client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
         {
-            BaseAddress = new Uri(Site),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("SYTALIO_STORE") ?? Site),
             Timeout = TimeSpan.FromSeconds(20)
         };
     }
