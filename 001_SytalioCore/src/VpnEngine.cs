@@ -38,7 +38,8 @@ public sealed class VpnEngine : IDisposable
         // A bad profile throws ArgumentException here, before anything is started.
         var config = ConfigBuilder.Build(profile, port, secret);
         Directory.CreateDirectory(directory);
-        var path = Path.Combine(directory, "sing-box.json");
+        // The app deletes a leftover session.json when it starts.
+        var path = Path.Combine(directory, "session.json");
         await File.WriteAllTextAsync(path, config, cancel);
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "sing-box.exe" : "sing-box"))
         {
