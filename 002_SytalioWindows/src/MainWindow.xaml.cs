@@ -561,6 +561,7 @@ public partial class MainWindow : Window
         if (window.ShowDialog() == true && window.Result is not null)
         {
             settings.Profiles.Add(window.Result);
+            visibleProfiles.Add(window.Result);
             ProfilesList.Items.Refresh();
             ProfilesList.SelectedItem = window.Result;
         }
