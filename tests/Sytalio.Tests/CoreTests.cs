@@ -152,3 +152,20 @@ public class PresetTests
         Assert.Throws<ArgumentException>(preset.Validate);
     }
 }
+
+public class ProfileTests
+{
+    [Fact]
+    public void DuplicateHasANewIdOwnRulesAndANameWithinTheLimit()
+    {
+        var profile = new Profile { Name = new string('я', 80), Domains = ["a.com"], Presets = Preset.BuiltIns(), ServerKeyId = 3 };
+        var copy = profile.Duplicate();
+        copy.Domains.Add("b.com");
+        copy.Presets[0].Domains.Clear();
+        Assert.NotEqual(profile.Id, copy.Id);
+        Assert.Equal(3, copy.ServerKeyId);
+        Assert.Equal(["a.com"], profile.Domains);
+        Assert.NotEmpty(profile.Presets[0].Domains);
+        Assert.Equal(80, copy.Name.Length);
+    }
+}
