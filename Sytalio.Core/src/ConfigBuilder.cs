@@ -22,13 +22,13 @@ public static class ConfigBuilder
         var networks = profile.Presets.SelectMany(x => x.Networks).Select(Preset.Cidr).Distinct().ToArray();
         // Selected mode with nothing to route would send all traffic direct, so it is rejected
         // instead.
-        if (profile.Mode == RoutingMode.Selected && domains.Length + applications.Length + networks.Length == 0)
+        if (profile.Mode == RoutingMode.SelectedSites && domains.Length + applications.Length + networks.Length == 0)
             throw new ArgumentException("Добавьте хотя бы один сайт или программу для выборочного VPN.");
         // Fallback is where unmatched traffic goes, and selected is where matched entries go.
         // Selected mode routes matches to vpn and the rest direct. Exclude routes matches direct
         // and the rest to vpn.
-        var fallback = profile.Mode == RoutingMode.Selected ? "direct" : "vpn";
-        var selected = profile.Mode == RoutingMode.Exclude ? "direct" : "vpn";
+        var fallback = profile.Mode == RoutingMode.SelectedSites ? "direct" : "vpn";
+        var selected = profile.Mode == RoutingMode.AllExceptSelected ? "direct" : "vpn";
         // Sniff and DNS hijack come before any routing rule because rules are matched in order.
         // Domain rules need the sniffed host name.
         var rules = new JsonArray

@@ -13,5 +13,4 @@ public sealed class VpnLocation {
   }
 }
 
-// The second set of names is the one the Windows app uses; both stand for the same three values.
-public enum RoutingMode { All, Selected, Exclude, AllTraffic = All, SelectedSites = Selected, AllExceptSelected = Exclude }
+public enum RoutingMode { AllTraffic, SelectedSites, AllExceptSelected }

@@ -48,7 +48,7 @@ public class ConfigBuilderTests
     [Fact]
     public void SelectedModeWithNothingToRouteIsRefused()
     {
-        Assert.Throws<ArgumentException>(() => ConfigBuilder.Build(new Profile { Link = Plain, Mode = RoutingMode.Selected }, 9090, "s"));
+        Assert.Throws<ArgumentException>(() => ConfigBuilder.Build(new Profile { Link = Plain, Mode = RoutingMode.SelectedSites }, 9090, "s"));
         Assert.Throws<ArgumentException>(() => ConfigBuilder.Build(new Profile { Link = Plain, Mode = (RoutingMode)7 }, 9090, "s"));
     }
 }

@@ -36,7 +36,7 @@ public class KeySyncTests
     [Fact]
     public void KnownKeyUpdatesItsProfilesInPlaceAndKeepsTheirRules()
     {
-        var profile = new Profile { Name = "Работа", Owner = "1", ServerKeyId = 5, Link = Second, Mode = RoutingMode.Exclude, Domains = ["example.com"] };
+        var profile = new Profile { Name = "Работа", Owner = "1", ServerKeyId = 5, Link = Second, Mode = RoutingMode.AllExceptSelected, Domains = ["example.com"] };
         var copy = profile.Duplicate();
         var settings = new ClientSettings { Profiles = [profile, copy] };
         var key = Store.Key(5, ConfigBuilderTests.Plain, "de");
@@ -47,7 +47,7 @@ public class KeySyncTests
         foreach (var each in settings.Profiles)
         {
             Assert.Equal((ConfigBuilderTests.Plain, "de", false, "Ключ истёк"), (each.Link, each.LocationCode, each.Available, each.KeyStatus));
-            Assert.Equal((RoutingMode.Exclude, "example.com"), (each.Mode, each.Domains.Single()));
+            Assert.Equal((RoutingMode.AllExceptSelected, "example.com"), (each.Mode, each.Domains.Single()));
         }
         Assert.Equal("Работа", profile.Name);
     }
