@@ -352,9 +352,9 @@ public partial class MainWindow : Window
         // The session is checked first, so the store only opens with a login the server still
         // accepts.
         if (!authenticated || busy || await VerifyAndSync() is false) return;
-        var store = new PresetStoreWindow(desktopApi, settings, this.store, false) { Owner = this };
-        store.ShowDialog();
-        if (store.AuthenticationExpired) await LockInterface("Доступ был отозван. Войдите в аккаунт снова.", true);
+        var presetStore = new PresetStoreWindow(desktopApi, settings, store, false) { Owner = this };
+        presetStore.ShowDialog();
+        if (presetStore.AuthenticationExpired) await LockInterface("Доступ был отозван. Войдите в аккаунт снова.", true);
         RefreshPresetLibrary();
         UpdateAccount();
     }
@@ -377,9 +377,10 @@ public partial class MainWindow : Window
             var picker = new ComboBox { ItemsSource = locations, SelectedItem = locations.FirstOrDefault(x => x.Code == profile.LocationCode), MinWidth = 300, Margin = new(0, 12, 0, 12) };
             var ok = new Button { Content = "Сменить локацию", IsDefault = true };
             var dialog = new Window { Owner = this, Title = "Локация VPN", Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(14, 19, 33)), Foreground = Foreground, FontFamily = FontFamily, Icon = Icon, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize };
-            dialog.Content = new StackPanel { Margin = new(24) };
-            ((StackPanel)dialog.Content).Children.Add(new TextBlock { Text = "Выберите страну для этого ключа" });
-            ((StackPanel)dialog.Content).Children.Add(picker); ((StackPanel)dialog.Content).Children.Add(ok);
+            var panel = new StackPanel { Margin = new(24) };
+            dialog.Content = panel;
+            panel.Children.Add(new TextBlock { Text = "Выберите страну для этого ключа" });
+            panel.Children.Add(picker); panel.Children.Add(ok);
             ok.Click += (_, _) => { if (picker.SelectedItem is VpnLocation) dialog.DialogResult = true; };
             // Closing the dialog, or picking the current location, leaves everything untouched,
             // including a running VPN.
@@ -433,7 +434,7 @@ public partial class MainWindow : Window
             selected.Presets.Add(preset.Copy());
             // In all-traffic mode preset rules would have no effect, so the mode switches to
             // selected sites and programs.
-            if (selected.Mode == RoutingMode.AllTraffic) { selected.Mode = RoutingMode.SelectedSites; ModeSelect.SelectedIndex = 1; }
+            if (selected.Mode == RoutingMode.AllTraffic) { selected.Mode = RoutingMode.SelectedSites; ModeSelect.SelectedIndex = (int)RoutingMode.SelectedSites; }
             RefreshRules(); SaveProfile();
         }
         catch (Exception ex) { Error(ex); }
@@ -542,12 +543,12 @@ public partial class MainWindow : Window
     private void ModeChanged(object? sender, SelectionChangedEventArgs e) { if (ModeHelp is not null) UpdateModeHelp(); }
     private void UpdateModeHelp()
     {
-        // Index 0 is all traffic; the rules are kept but cannot be edited there.
-        RulesPanel.IsEnabled = ModeSelect.SelectedIndex != 0;
+        // In all-traffic mode the rules are kept but cannot be edited.
+        RulesPanel.IsEnabled = ModeSelect.SelectedIndex != (int)RoutingMode.AllTraffic;
         ModeHelp.Text = ModeSelect.SelectedIndex switch
         {
-            1 => "В VPN попадут сайты и программы из списка. Остальной интернет работает напрямую.",
-            2 => "Список ниже — исключения: эти сайты и программы работают напрямую. Остальное идёт через VPN.",
+            (int)RoutingMode.SelectedSites => "В VPN попадут сайты и программы из списка. Остальной интернет работает напрямую.",
+            (int)RoutingMode.AllExceptSelected => "Список ниже — исключения: эти сайты и программы работают напрямую. Остальное идёт через VPN.",
             _ => "Весь интернет идёт через VPN. Списки сохраняются для других режимов."
         };
     }
@@ -680,7 +681,7 @@ public partial class MainWindow : Window
         if (profile is null || !profile.Available || !SaveProfile()) return;
         // The id is kept because the sync below may rebind the list; connect goes ahead only if
         // the same key is still selected and available.
-        var wanted = selected.Id;
+        var wanted = profile.Id;
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         connectCancel = cancellation;
         busy = true; SetControls();
