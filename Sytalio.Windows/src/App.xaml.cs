@@ -17,13 +17,13 @@ public partial class App : System.Windows.Application
         // already open, and shut down without showing a window.
         if (e.Args.Length == 2 && e.Args[0] == "--export-brand-icon")
         {
-            Sytalio.Windows.BrandAssets.ExportIcon(e.Args[1]);
+            BrandAssets.ExportIcon(e.Args[1]);
             Shutdown();
             return;
         }
         if (e.Args.Length == 2 && e.Args[0] == "--export-mac-brand")
         {
-            Sytalio.Windows.BrandAssets.ExportMacBrand(e.Args[1]);
+            BrandAssets.ExportMacBrand(e.Args[1]);
             Shutdown();
             return;
         }

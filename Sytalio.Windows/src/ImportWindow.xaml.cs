@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using Sytalio.Core;
-using Sytalio.Windows;
 namespace Sytalio.Windows;
 
 public partial class ImportWindow : Window

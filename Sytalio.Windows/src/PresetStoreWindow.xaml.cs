@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Sytalio.Core;
-using Sytalio.Windows;
 
 namespace Sytalio.Windows;
 
