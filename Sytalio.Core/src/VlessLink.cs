@@ -68,9 +68,9 @@ public sealed record VlessLink(
   /// re-validation is done here.
   /// </summary>
   public JsonObject Outbound() {
-    var dict = new JsonObject { ["type"]="vless", ["tag"]="vpn", ["server"]=Host, ["server_port"]=Port,
+    var outbound = new JsonObject { ["type"]="vless", ["tag"]="vpn", ["server"]=Host, ["server_port"]=Port,
       ["uuid"]=Uuid.ToString(), ["domain_resolver"]="direct-dns" };
-    if (Param("flow") != "") dict["flow"] = Param("flow");
+    if (Param("flow") != "") outbound["flow"] = Param("flow");
     var security = Param("security", "none");
     if (security != "none") {
       // Without an sni parameter the server address doubles as the TLS server name.
@@ -81,14 +81,14 @@ public sealed record VlessLink(
         tls["utls"] = new JsonObject { ["enabled"]=true, ["fingerprint"]=Param("fp","chrome") };
       if (security == "reality")
         tls["reality"] = new JsonObject { ["enabled"]=true, ["public_key"]=Param("pbk"), ["short_id"]=Param("sid") };
-      dict["tls"] = tls;
+      outbound["tls"] = tls;
     }
     if (Param("type", "tcp") == "ws")
-      dict["transport"] = new JsonObject { ["type"]="ws", ["path"]=Param("path","/"),
+      outbound["transport"] = new JsonObject { ["type"]="ws", ["path"]=Param("path","/"),
         ["headers"]=new JsonObject { ["Host"]=Param("host", Host) } };
     if (Param("type", "tcp") == "grpc")
-      dict["transport"] = new JsonObject { ["type"]="grpc", ["service_name"]=Param("serviceName") };
-    return dict;
+      outbound["transport"] = new JsonObject { ["type"]="grpc", ["service_name"]=Param("serviceName") };
+    return outbound;
   }
   private string Param(string key, string fallback = "") => Parameters.GetValueOrDefault(key, fallback);
 }
