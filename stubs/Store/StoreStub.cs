@@ -49,7 +49,7 @@ public sealed class StoreStub : IDisposable
     /// </summary>
     public string IssueToken()
     {
-        var token = Random(32);
+        var token = DesktopApi.Verifier();
         lock (tokens) tokens.Add(token);
         return token;
     }
@@ -94,7 +94,7 @@ public sealed class StoreStub : IDisposable
         switch (method, path)
         {
             case ("POST", "/api/desktop/authorize"):
-                var device = Random(32);
+                var device = DesktopApi.Verifier();
                 var user = new string(RandomNumberGenerator.GetItems<char>("ABCDEFGHIJKLMNOPQRSTUVWXYZ23456789", 10));
                 waiting[device] = ((string)body!["challenge"]!, user, "pending");
                 return (200, new JsonObject
@@ -156,7 +156,6 @@ public sealed class StoreStub : IDisposable
     }
 
     static (int, JsonNode) Error(int status, string error) => (status, new JsonObject { ["error"] = error });
-    static string Random(int bytes) => Convert.ToBase64String(RandomNumberGenerator.GetBytes(bytes)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     public void Dispose() => listener.Close();
 }
